@@ -214,11 +214,12 @@ namespace SOLNOTEC.Devices {
             Date = other.Date;
         }
         /// <summary>
-        /// Compares against BaseType, so the dimension part after a colon never takes part in the
-        /// match.
+        /// Compares against BaseType, or against the whole Type for a type given with a
+        /// dimension: isType("Number") matches "Number:Temperature", and
+        /// isType("Number:Temperature") matches only that.
         /// </summary>
         public bool isType(params string[] types) {
-            return Array.Exists(types, x => x == BaseType);
+            return Array.Exists(types, x => x == BaseType || x == Type);
         }
         /// <summary>
         /// Property "Property_Light" or any value ending in "_Light" matches relates("Light"), as
@@ -239,6 +240,24 @@ namespace SOLNOTEC.Devices {
         /// </summary>
         public bool isClass(string part) {
             return Array.Exists(Semantic.Split('_'), x => x == part);
+        }
+        /// <summary>
+        /// True with no markers, else when one of the markers is among the item's tags.
+        /// </summary>
+        public bool isMarked(params string[] markers) {
+            return markers.Length == 0 || Array.Exists(markers, x => Tags.Contains(x));
+        }
+        /// <summary>
+        /// Whether the item is linked to one of the words, that is, its name is the word or ends
+        /// with "_" and the word, ignoring case: "Node5_sensor_temperature" is linked to
+        /// "sensor_temperature".
+        /// </summary>
+        public bool isLink(params string[] words) {
+            return Array.Exists(words, x => string.Equals(Name, x, StringComparison.OrdinalIgnoreCase) ||
+                                            Name.EndsWith("_" + x, StringComparison.OrdinalIgnoreCase));
+        }
+        public DateTime LastSeen() {
+            return Date;
         }
         public bool named(string word) {
             return DisplayName.IndexOf(word, StringComparison.OrdinalIgnoreCase) >= 0 ||

@@ -154,7 +154,7 @@ namespace SOLNOTEC.Devices {
             if (CT.isType("Dimmer"))
                 Owner.command(this, CT, (Math.Round((cct.max - k) / (cct.max - cct.min) * 100)).ToString());
             else if (CT.unit() == "K" || CT.unit() == "Kelvin")
-                Owner.command(this, CT, string.Format("{0:F0} {1}", Math.Round(1000000 / k), CT.unit()));
+                Owner.command(this, CT, string.Format("{0:F0} {1}", Math.Round(k), CT.unit()));
             else if (CT.Dimension == string.Empty && kelvin())
                 Owner.command(this, CT, (Math.Round(1000000 / k)).ToString());
             else if (CT.Dimension != string.Empty)

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Dynamic;
 using System.Linq;
 
-using SOLNOTEC.Platform;
 using static SOLNOTEC.Devices.OpenHABRelay;
 using static SOLNOTEC.Devices.OpenHABSensor;
 #if SERIES3

@@ -52,8 +52,8 @@ namespace SOLNOTEC.Devices
 
             OpenHABDevice.establish(this, owner, e);
 
-            setSiren(e.isClass(cValveElectric) || e.isClass(cValveMotor));
-            setValve(!isSiren && (e.isClass(cSirene) || e.isClass(cSiren)));
+            setSiren(e.isClass(cSirene) || e.isClass(cSiren));
+            setValve(!isSiren && (e.isClass(cValveElectric) || e.isClass(cValveMotor)));
             setCategory(e.isClass(cEmergency) ? SOLNOTECSwitchCat.water : SOLNOTECSwitchCat.generic);
             // Prefers a point linked or related to iSwitch and otherwise falls back to
             // e.point(cSwitch), the point that isRelay requires to exist.

@@ -692,7 +692,7 @@ namespace SOLNOTEC.Devices
           return new OpenHABMedia(this, e);
         if (OpenHABRelay.isRelay(e))
           return new OpenHABRelay(this, e);
-        if (OpenHABMeasure.kindOf(e) != MeasureKind.Unknown)
+        if (OpenHABMeasure.kindOf(e) != OpenHABMeasureKind.none)
           return new OpenHABMeasure(this, e, null);
         if (OpenHABSensor.kindOf(e) != null)
           return new OpenHABSensor(this, e);
@@ -1184,7 +1184,7 @@ namespace SOLNOTEC.Devices
         string[] words = (job[@"topic"]?.ToString() ?? string.Empty).Split('/');
         if (words.Length != 4 || words[0] != @"openhab")
           return;
-        if (words[1] == @"items" || words[3] != @"state")
+        if (words[1] != @"items" || words[3] != @"state")
         {
           StartResync();
           return;

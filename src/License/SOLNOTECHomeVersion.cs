@@ -98,7 +98,7 @@ namespace SOLNOTEC.License
 				"3Series"
 			})
 			{
-				result = Regex.Match(str ?? string.Empty, Regex.Escape(pattern) + ".* version: v(\\d+)\\.(?:(\\d+)|x)\\.[^(\\s]*");
+				result = Regex.Match(str ?? string.Empty, Regex.Escape(pattern) + ".* version: v((\\d+)\\.(?:(\\d+)|x)\\.[^(\\s]*)");
 				if (result.Success) break;
 			}
 			return result;
