@@ -6,8 +6,6 @@ using System;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Extension;
 using SOLNOTEC.SDK.Base;
-using SOLNOTEC.SDK.Biz;
-using SOLNOTEC.SDK.Item;
 
 namespace SOLNOTEC.SDK.Device
 {

@@ -8,7 +8,6 @@
 using System.Collections.Generic;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Device;
-using SOLNOTEC.SDK.Definitions;
 using Crestron.DeviceDrivers.SDK;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 using Crestron.DeviceDrivers.EntityModel.Data;
@@ -45,6 +44,44 @@ namespace SOLNOTEC.SDK.Platform
         private void setHandler(CPLLCSDKDeviceAppliance b)
         {
             _handler = b;
+        }
+
+        /// <summary>
+        ///     ctor
+        /// </summary>
+        /// <param name="owner">Device Source</param>
+        /// <param name="device">Device</param>
+        /// <param name="function">OHLD function name, see mapFunction</param>
+        /// <param name="testing">Is Testing</param>
+        public CPLLCSDKPairedAppliance(CPLLCSDKPlatform owner, SOLNOTECApplianceDevice device, string function, bool testing = false) : base(owner, device.ID)
+        {
+            Device = device;
+            setAppliance(device);
+
+            // Reference Backpointer
+            Base = this;
+            Entity = this;
+
+            _module = nameof(CPLLCSDKPairedAppliance);
+            isTesting = testing;
+            Settings.isTesting = testing;
+#pragma warning disable CS0618
+            UxCategory = DeviceUxCategory.Appliance;
+#pragma warning restore CS0618
+            string source, destination;
+            mapFunction(function, out source, out destination);
+            // The destination names the kind of appliance shown; the source is what it reports.
+            Settings.ui = destination == string.Empty ? "appliance" : destination;
+            Settings.isDevice = true; // Is Device
+            Settings.promptScreen = true; // Show Screen
+            Settings.defRoom = true; // Room Capable Default On
+            Settings.hasActions = false; // No Actions
+            Settings.hasEvents = true; // Has Events
+            setHandler(new CPLLCSDKDeviceAppliance(Base, getAppliance(), source));
+
+            // Basics
+            getHandler().establishAttributes(ApplyConfigurationItems);
+            getHandler().establishProperties();
         }
 
         /// <summary>

@@ -5,16 +5,13 @@
  * a single label by its title. deviceEvent, Update and the UI hooks forward to the handler.
  */
 using SOLNOTEC.BaseClass;
-using SOLNOTEC.SDK.Definitions;
 using Crestron.DeviceDrivers.SDK;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 using System;
 using System.Collections.Generic;
 using Crestron.DeviceDrivers.SDK.EntityModel.Editor;
-using static SOLNOTEC.SDK.Definitions.CPLLCSDKDefinitions;
 using System.Linq;
 using Crestron.DeviceDrivers.EntityModel.Data;
-using static SOLNOTEC.SDK.Definitions.CPLLCSDKRegex;
 using SOLNOTEC.SDK.Device;
 
 namespace SOLNOTEC.SDK.Platform
@@ -55,6 +52,64 @@ namespace SOLNOTEC.SDK.Platform
         private void setHandler(CPLLCSDKDeviceRelay b)
         {
             _handler = b;
+        }
+
+        /// <summary>
+        ///     ctor
+        /// </summary>
+        /// <param name="owner">Device Source</param>
+        /// <param name="device">Device</param>
+        /// <param name="testing">Is Testing</param>
+        /// <param name="textOn">Text while on, or null for "On"</param>
+        /// <param name="textOff">Text while off, or null for "Off"</param>
+        /// <param name="title1">Title of a further label, or null for none</param>
+        /// <param name="text1">Its text</param>
+        /// <param name="title2">Title of a further label, or null for none</param>
+        /// <param name="text2">Its text</param>
+        /// <param name="title3">Title of a further label, or null for none</param>
+        /// <param name="text3">Its text</param>
+        public CPLLCSDKPairedBinarySensor(CPLLCSDKPlatform owner, SOLNOTECRelayDevice device, bool testing,
+            string textOn, string textOff, string title1, string text1, string title2, string text2, string title3, string text3)
+            : base(owner, device.ID)
+        {
+            Device = device;
+            setRelay(device);
+
+            // Reference Backpointer
+            Base = this;
+            Entity = this;
+
+            _module = nameof(CPLLCSDKPairedBinarySensor);
+            isTesting = testing;
+            Settings.isTesting = testing;
+#pragma warning disable CS0618
+            UxCategory = DeviceUxCategory.Sensor;
+#pragma warning restore CS0618
+            Settings.ui = "BinarySensor";
+            Settings.isDevice = true; // Is Device
+            Settings.promptScreen = true; // Show Screen
+            Settings.defRoom = true; // Room Capable Default On
+            Settings.hasActions = false; // Read Only
+            Settings.hasEvents = true; // Has Events
+
+            // Rows: title and live-value key, the state it belongs to, text shown
+            _labels = new List<string[]>
+            {
+                new[] { "On", "on", textOn ?? "On" },
+                new[] { "Off", "off", textOff ?? "Off" }
+            };
+            foreach (var label in new[] { new[] { title1, text1 }, new[] { title2, text2 }, new[] { title3, text3 } })
+            {
+                if (label[0] != null)
+                {
+                    _labels.Add(new[] { label[0], string.Empty, label[1] ?? string.Empty });
+                }
+            }
+            setHandler(new CPLLCSDKDeviceRelay(Base, getRelay()));
+
+            // Basics
+            getHandler().establishAttributes(ApplyConfigurationItems);
+            getHandler().establishProperties();
         }
 
         /// <summary>

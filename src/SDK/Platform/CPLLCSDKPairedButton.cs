@@ -6,14 +6,12 @@
  * is empty, and Trigger fires its event. Disposal is routed to the handler through disposeWrapper.
  */
 using System.Collections.Generic;
-using General.Definitions;
 using SOLNOTEC.SDK.Platform.Interfaces;
 using SOLNOTEC.BaseClass;
 using Crestron.DeviceDrivers.SDK;
 using SOLNOTEC.SDK.Device;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 using Crestron.DeviceDrivers.SDK.EntityModel.Editor;
-using SOLNOTEC.SDK.Definitions;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using System;
 

@@ -10,7 +10,6 @@
  */
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.Devices;
-using SOLNOTEC.SDK.Definitions;
 using SOLNOTEC.SDK.Device;
 using SOLNOTEC.SDK.Platform;
 using SOLNOTEC.SDK.Platform.Interfaces;
