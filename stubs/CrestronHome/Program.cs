@@ -29,6 +29,7 @@ namespace CrestronHome.Stub
                 return 2;
             }
             Platform platform = new Platform(new DriverControllerCreationArgs(), new DriverImplementationResources());
+            Console.WriteLine($"{platform.Module} driver {platform.Identity}, {platform.Device.URL}");
             DelegateDataDrivenConfigurationController controller = (DelegateDataDrivenConfigurationController)platform.ConfigurationController;
             string step = controller.Args.Definition.Items.First(item => item.Id == "pLLLIP").StepId;
             Dictionary<string, DriverEntityValue?> values = new Dictionary<string, DriverEntityValue?>
