@@ -3,9 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.Devices;
@@ -156,17 +153,14 @@ public class ConnectorTests
     }
 
     [Fact]
-    public async Task ReportedStateReachesTheDevice()
+    public void ReportedStateReachesTheDevice()
     {
         using var server = new Server();
         using var hub = new Hub();
         Assert.True(hub.Link(server.Port));
         var outlet = hub.Device<OpenHABRelay>("Garden_Outlet");
         Assert.False(outlet.isOn);
-        using var http = new HttpClient();
-        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Server.Token);
-        var reply = await http.PutAsync($"http://127.0.0.1:{server.Port}/rest/items/Garden_Outlet/state", new StringContent("ON"));
-        Assert.True(reply.IsSuccessStatusCode);
+        server.Put("Garden_Outlet", "ON");
         // only the outlet, first: a full resync would update every device
         Assert.Same(outlet, hub.NextUpdate());
         Assert.True(outlet.isOn);

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using Crestron.DeviceDrivers.EntityModel;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK;
@@ -41,14 +39,6 @@ public class PlatformTests
     }
 
     static IPlatformExtension Paired(Platform platform, string id) => platform.Paired.Single(p => p.ID == id);
-
-    static void Put(Server server, string item, string state)
-    {
-        using var http = new HttpClient();
-        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Server.Token);
-        var answer = http.PutAsync($"http://127.0.0.1:{server.Port}/rest/items/{item}/state", new StringContent(state)).Result;
-        Assert.True(answer.IsSuccessStatusCode);
-    }
 
     [Fact]
     public void LoginStepTestReportsErrorsOnItsItems()
@@ -146,7 +136,7 @@ public class PlatformTests
         using var platform = Host(server.Port, Server.Token, Apply, out _);
         var changes = new BlockingCollection<string>();
         platform.onLive = (p, name, text) => changes.Add($"{p.ID} {name}={text}");
-        Put(server, "Garden_Outlet", "ON");
+        server.Put("Garden_Outlet", "ON");
         Server.WaitFor(() => changes.Contains("Garden_Outlet on=True"), 10);
 
         var leak = (CPLLCSDKPairedBinarySensor)Paired(platform, "Laundry_Leak");

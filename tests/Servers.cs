@@ -2,6 +2,8 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -32,6 +34,14 @@ public sealed class Server : IDisposable
     {
         Assert.True(received.TryTake(out string text, TimeSpan.FromSeconds(seconds)), "nothing reached the server");
         return text;
+    }
+
+    /// <summary>A device reporting a new state to the server.</summary>
+    public void Put(string item, string state)
+    {
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Token);
+        Assert.True(http.PutAsync($"http://127.0.0.1:{Port}/rest/items/{item}/state", new StringContent(state)).Result.IsSuccessStatusCode);
     }
 
     public void Dispose() => Stub.Dispose();
