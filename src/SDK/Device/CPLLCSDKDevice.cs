@@ -3,7 +3,7 @@
  * calls it in this order: establishAttributes builds the device's own configuration from its
  * settings, RetrieveAttributes reads it back once applied, establishActions and establishEvents
  * declare what the host may invoke and hear, handleInitialization and update show the device's
- * state as live values, and updateUIInitialize and updateUI show its name, kind and availability.
+ * state as live values, and updateUIInitialize and updateUI show its kind and availability.
  */
 using System;
 using SOLNOTEC.BaseClass;
@@ -139,7 +139,6 @@ namespace SOLNOTEC.SDK.Device
 
         public void updateUIInitialize()
         {
-            ffl().setLive("name", _device.Name);
             ffl().setLive("ui", ffm().ui);
         }
 
