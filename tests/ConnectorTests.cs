@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
+using OpenHAB.Stub;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.Devices;
 using Xunit;
@@ -59,7 +60,7 @@ public class ConnectorTests
         Assert.Equal(new bool?[] { true, false, null, null, false }, new[] {
             c.checkLogin("127.0.0.1", server.Port, Server.Token),
             c.checkLogin("127.0.0.1", server.Port, "wrong"),
-            c.checkLogin("127.0.0.1", Server.FreePort(), Server.Token),
+            c.checkLogin("127.0.0.1", OpenHABServer.FreePort(), Server.Token),
             c.checkLogin("127.0.0.1", page.Port, Server.Token),
             c.checkLogin(" ", server.Port, Server.Token) });
     }
@@ -71,7 +72,7 @@ public class ConnectorTests
         using var page = new PageServer();
         foreach (var (host, port, token, notice) in new[] {
             ("127.0.0.1", server.Port, "wrong", "invalid token"),
-            ("127.0.0.1", Server.FreePort(), Server.Token, "invalid IP"),
+            ("127.0.0.1", OpenHABServer.FreePort(), Server.Token, "invalid IP"),
             ("127.0.0.1", page.Port, Server.Token, "not found"),
             ("", server.Port, Server.Token, "invalid IP") })
         {

@@ -6,6 +6,7 @@ using Crestron.DeviceDrivers.EntityModel;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK;
 using Crestron.DeviceDrivers.SDK.EntityModel;
+using OpenHAB.Stub;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.License;
 using SOLNOTEC.SDK.OpenHAB.Platform;
@@ -48,7 +49,7 @@ public class PlatformTests
         foreach (var (port, token, items, message) in new[]
         {
             (server.Port, "wrong", new[] { "pLLLToken" }, "refused"),
-            (Server.FreePort(), Server.Token, new[] { "pLLLIP", "pLLLPort" }, "Nothing answered"),
+            (OpenHABServer.FreePort(), Server.Token, new[] { "pLLLIP", "pLLLPort" }, "Nothing answered"),
             (page.Port, Server.Token, new[] { "pLLLIP" }, "No openHAB server"),
         })
         {

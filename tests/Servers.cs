@@ -4,7 +4,6 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using OpenHAB.Stub;
@@ -55,16 +54,6 @@ public sealed class Server : IDisposable
             Thread.Sleep(50);
         }
     }
-
-    /// <summary>A port where nothing listens.</summary>
-    public static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
 }
 
 /// <summary>A web server that is not openHAB: every path answers an HTML page.</summary>
@@ -74,7 +63,7 @@ public sealed class PageServer : IDisposable
 
     public PageServer()
     {
-        Port = Server.FreePort();
+        Port = OpenHABServer.FreePort();
         listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
         listener.Start();
         new Thread(() =>

@@ -27,12 +27,9 @@ namespace SOLNOTEC.SDK.Platform
         public CPLLCIO(DriverControllerCreationArgs args, DriverImplementationResources resources)
         {
             Args = args;
-            Resources = resources;
         }
 
         public DriverControllerCreationArgs Args { get; private set; }
-
-        public DriverImplementationResources Resources { get; private set; }
 
         public DataDrivenConfigurationController ConfigurationController { get; set; }
 
