@@ -1,11 +1,14 @@
 /*
  * Stand-in for Crestron Home, the host program that loads the driver (not rebuilt here); it does
  * the host's part and no more. It creates the platform, applies the login step with the openHAB
- * IP, port and token from its command line (Test, then Apply) and prints each step's errors, lists
- * the paired devices with their kind, live values and actions, then reads typed lines
- * "<device id> <action> [value]" and hands each to that device's action; "list" lists again and
- * "quit" ends. Live-value changes and events are printed as they come.
- * Usage: dotnet run --project stubs/CrestronHome -- <ip> <port> [token]
+ * IP, port and token from its command line, and each further argument "<item id>=<value>" as an
+ * option of the same step (true/false a flag, a whole number a number, else text), as the host's
+ * user sets them (Test, then Apply), and prints each step's errors, lists the paired devices with
+ * their kind, live values and actions, then reads typed lines "<device id> <action> [value]" and
+ * hands each to that device's action; "<device id> trigger" triggers the device as the user
+ * "console", "list" lists again and "quit" ends. Live-value changes and events are printed as they
+ * come.
+ * Usage: dotnet run --project stubs/CrestronHome -- <ip> <port> [token [<item id>=<value> ...]]
  */
 using System;
 using System.Collections.Generic;
@@ -15,6 +18,7 @@ using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 using SOLNOTEC.SDK.OpenHAB.Platform;
+using SOLNOTEC.SDK.Platform;
 
 namespace CrestronHome.Stub
 {
@@ -23,9 +27,9 @@ namespace CrestronHome.Stub
         public static int Main(string[] args)
         {
             long port;
-            if (args.Length < 2 || !long.TryParse(args[1], out port))
+            if (args.Length < 2 || !long.TryParse(args[1], out port) || args.Skip(3).Any(option => !option.Contains("=")))
             {
-                Console.Error.WriteLine("usage: CrestronHome <ip> <port> [token]");
+                Console.Error.WriteLine("usage: CrestronHome <ip> <port> [token [<item id>=<value> ...]]");
                 return 2;
             }
             Platform platform = new Platform(new DriverControllerCreationArgs(), new DriverImplementationResources());
@@ -38,6 +42,13 @@ namespace CrestronHome.Stub
                 ["pLLLPort"] = new DriverEntityValue(port),
                 ["pLLLToken"] = new DriverEntityValue(args.Length > 2 ? args[2] : string.Empty)
             };
+            foreach (string[] option in args.Skip(3).Select(option => option.Split(new[] { '=' }, 2)))
+            {
+                bool flag;
+                long number;
+                values[option[0]] = new DriverEntityValue(bool.TryParse(option[1], out flag) ? flag :
+                    long.TryParse(option[1], out number) ? (object)number : option[1]);
+            }
             foreach (DataDrivenConfigurationController.ApplyConfigurationAction action in new[] {
                 DataDrivenConfigurationController.ApplyConfigurationAction.Test, DataDrivenConfigurationController.ApplyConfigurationAction.Apply })
             {
@@ -59,9 +70,13 @@ namespace CrestronHome.Stub
                     continue;
                 }
                 var paired = words.Length < 2 ? null : platform.Paired.FirstOrDefault(device => device.ID == words[0]);
-                if (paired == null || !paired.invoke(words[1], words.Length > 2 ? words[2] : string.Empty))
+                if (paired is CPLLCSDKPlatformExtension extension && words.Length == 2 && words[1] == "trigger")
                 {
-                    Console.WriteLine("type <device id> <action> [value], list or quit");
+                    extension.Trigger("console");
+                }
+                else if (paired == null || !paired.invoke(words[1], words.Length > 2 ? words[2] : string.Empty))
+                {
+                    Console.WriteLine("type <device id> <action> [value], <device id> trigger, list or quit");
                 }
             }
             platform.Dispose();
