@@ -138,13 +138,20 @@ public class ConnectorTests
         Assert.Same(light, hub.NextUpdate());
         Sends("Kitchen_Light_CT 4000 K", () => { light.T = 4000; light.setT(); });
 
-        Sends("Garden_Outlet ON", hub.Device<OpenHABRelay>("Garden_Outlet").setOn);
+        var outlet = hub.Device<OpenHABRelay>("Garden_Outlet");
+        Sends("Garden_Outlet ON", outlet.setOn);
+        Server.WaitFor(() => outlet.isOn, 10);
+        Assert.Equal(SOLNOTECMoveState.closed, outlet.state);
         Sends("Front_Door_Lock ON", hub.Device<OpenHABLock>("Front_Door").setLock);
         Sends("Living_Blinds_Shutter UP", cover.setOpen);
         Sends("Living_Blinds_Shutter STOP", cover.setStop);
         Sends("Living_Blinds_Shutter 75", () => cover.setPosition(0.25));
         Sends("Living_Blinds_Slat 70", () => cover.setTiltPosition(0.3));
         Sends("Bedroom_Fan_Speed 3", () => fan.setFanSpeed(3));
+        Sends("Bedroom_Fan_Switch OFF", () => fan.setFanSpeed(0));
+        Server.WaitFor(() => fan.Switch.State == "OFF", 10);
+        // speed 0 on a fan that is off sends no ON
+        Sends("Bedroom_Fan_Switch OFF", () => fan.setFanSpeed(0));
         Sends("Bedroom_Fan_Speed auto", () => fan.setFanPreset("Auto"));
         Sends("Hall_Thermostat_Mode auto", () => thermostat.sendModeCommand("heat_cool"));
         Sends("Hall_Thermostat_HeatSet 22.5 °C", () => thermostat.setHeatTemp(22.5));

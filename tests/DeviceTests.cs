@@ -54,7 +54,7 @@ public class DeviceTests
         i.setState("1e+3");
         Assert.Equal(1000, i.number());
 
-        foreach (var (state, on) in new[] { ("ON", true), ("OPEN", true), ("5 %", true), ("0 %", false), ("CLOSED", false) })
+        foreach (var (state, on) in new[] { ("ON", true), ("OPEN", true), ("5 %", true), ("0 %", false), ("120,50,0", false), ("0,0,80", true), ("CLOSED", false) })
         {
             i.setState(state);
             Assert.Equal(on, i.isOn);
@@ -139,6 +139,12 @@ public class DeviceTests
         light.Switch.setState("OFF");
         light.update();
         Assert.Equal((false, 0.0), (light.isOn, light.I));
+
+        // a plain temperature reading is not the colour temperature, a dimmer-typed one is
+        var items = new[] { "{ 'name': 'T', 'type': 'Number:Temperature', 'state': '21 °C' }", "{ 'name': 'CT', 'type': 'Dimmer', 'state': '25', 'tags': [ 'ColorTemperature' ] }" }
+            .Select(j => OpenHABItem.parse(JObject.Parse(j))).ToArray();
+        var other = new OpenHABLight(new SOLNOTECOpenHAB(), new OpenHABEquipment(OpenHABItem.parse(JObject.Parse("{ 'name': 'L', 'type': 'Group' }")), items));
+        Assert.Equal((items[1], null, 5375), (other.CT, other.Dimmer, other.T));
     }
 
     [Fact]
@@ -168,6 +174,11 @@ public class DeviceTests
         fan.Switch.setState("OFF");
         fan.update();
         Assert.Equal((false, 0.0), (fan.isOn, fan.speed.value));
+
+        // an unmarked Dimmer is the speed item
+        var dimmer = new OpenHABEquipment(OpenHABItem.parse(JObject.Parse("{ 'name': 'F', 'type': 'Group' }")), new[] { OpenHABItem.parse(JObject.Parse("{ 'name': 'S', 'type': 'Dimmer', 'state': '60' }")) });
+        Assert.True(OpenHABFan.isFan(dimmer));
+        Assert.Equal(3.0, new OpenHABFan(new SOLNOTECOpenHAB(), dimmer).speed.value);
     }
 
     [Fact]

@@ -129,7 +129,7 @@ namespace SOLNOTEC.Devices
 
         static OpenHABItem fanSpeed(OpenHABEquipment b) =>
            b.Points.FirstOrDefault(x => x.isMarked("fan-speed")) ??
-           b.Points.FirstOrDefault(x => x.isMarked("fan-speed"));
+           b.Points.FirstOrDefault(x => x.isType("Dimmer", "Number") && x.Dimension == string.Empty);
 
 
         /// <inheritdoc/>
@@ -223,9 +223,9 @@ namespace SOLNOTEC.Devices
             else if (Speed.isType("Dimmer")) Owner.command(this, Speed, OpenHABDevice.number(Math.Min(100d, Math.Round(value * step))));
             else if (presetOptions.Count > 0) Owner.command(this, Speed, presetOptions[(int)Math.Min(value, presetOptions.Count) - 1].Key);
 
-            // When a switch exists and its last state is not ON, an ON command follows the speed
-            // command.
-            if (Switch != null && Switch.State != "ON") Owner.command(this, Switch, "ON");
+            // When a switch exists and its last state is not ON, an ON command follows a speed
+            // above zero.
+            if (value > 0L && Switch != null && Switch.State != "ON") Owner.command(this, Switch, "ON");
         }
 
         /// <inheritdoc/>

@@ -290,8 +290,8 @@ namespace SOLNOTEC.Devices {
         }
         public bool isOn {
             // "0" or "0 %" count as off, and any state with a positive numeric prefix counts as
-            // on.
-            get { return State == "ON" || State == "OPEN" || (number() ?? 0) > 0; }
+            // on; a colour state counts by its brightness.
+            get { return State == "ON" || State == "OPEN" || (hsb()?[2] ?? number() ?? 0) > 0; }
         }
         /// <summary>
         /// Needs exactly three comma-separated invariant-culture numbers, such as "120,50,80"; any

@@ -22,7 +22,7 @@ namespace SOLNOTEC.Devices {
         public OpenHABLight(SOLNOTECOpenHAB owner, OpenHABEquipment e) {
             Owner = owner; Equipment = e;
             OpenHABDevice.establish(this, owner, e);
-            CT = e.Points.FirstOrDefault(x => x.isType("Number:Temperature"));
+            CT = e.Points.FirstOrDefault(x => x.isType("Number", "Dimmer") && x.relates("ColorTemperature"));
             Color = e.point("Color");
             Dimmer = e.Points.FirstOrDefault(kind);
             Switch = e.Points.FirstOrDefault(x => x.isType("Switch")) ?? e.point("Switch");

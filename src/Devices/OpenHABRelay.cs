@@ -91,7 +91,7 @@ namespace SOLNOTEC.Devices
                 if (onState() is bool mOn)
                 {
                     isOn = mOn;
-                    state = isOn ? SOLNOTECMoveState.opened : SOLNOTECMoveState.closed;
+                    state = isOn ? SOLNOTECMoveState.closed : SOLNOTECMoveState.opened;
                 }
             }
             catch (Exception e)
