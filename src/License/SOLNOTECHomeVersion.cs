@@ -75,7 +75,8 @@ namespace SOLNOTEC.License
 				if (action2 != null) action2(string.Format("SOLNOTECHomeVersion read() {0} {1}", value, match.Success));
 				if (!match.Success) return;
 				versionMajor = int.Parse(match.Groups[2].Value);
-				versionMinor = int.Parse(match.Groups[3].Value);
+				// An 'x' minor reads as 0.
+				int.TryParse(match.Groups[3].Value, out versionMinor);
 				homeVersion = match.Groups[1].Value;
 			}
 			catch (Exception ex)
