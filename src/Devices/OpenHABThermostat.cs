@@ -27,42 +27,42 @@ namespace SOLNOTEC.Devices
 		public OpenHABThermostat(SOLNOTECOpenHAB owner, OpenHABEquipment e)
 		{
 			setOwner(owner); setEquipment(e); OpenHABDevice.establish(this, owner, e);
-			List<OpenHABItem> list = OpenHABThermostat.points(e);
+			List<OpenHABItem> list = points(e);
 			// HeatPoint is picked first because isCoolPoint excludes it, so one item never becomes
 			// both setpoints.
-			setHeatPoint(list.FirstOrDefault((OpenHABItem p) => p.named("HeatSet")));
+			setHeatPoint(list.FirstOrDefault(p => p.named("HeatSet")));
 			setCoolPoint(list.FirstOrDefault(isCoolPoint));
 			// With neither setpoint matched, the first Number or String point serves as the single
 			// heat setpoint.
 			if (HeatPoint == null && CoolPoint == null) setHeatPoint(list[0]);
 			// FanPoint is set before ModePoint because isModePoint rejects the item already taken
 			// as FanPoint.
-			setTemperature(e.Points.FirstOrDefault((OpenHABItem p) => p.named("Temperature") || p.named("Temp"))); setHumidity(e.Points.FirstOrDefault((OpenHABItem p) => p.named("Humidity"))); setFanPoint(e.Points.FirstOrDefault((OpenHABItem p) => p.named("FanMode"))); setModePoint(e.Points.FirstOrDefault(isModePoint));
+			setTemperature(e.Points.FirstOrDefault(p => p.named("Temperature") || p.named("Temp"))); setHumidity(e.Points.FirstOrDefault(p => p.named("Humidity"))); setFanPoint(e.Points.FirstOrDefault(p => p.named("FanMode"))); setModePoint(e.Points.FirstOrDefault(isModePoint));
 			// useSingleSetPoint is true whenever only one setpoint item exists, including the
 			// list[0] fallback.
 			isCentigrade = owner.isCentigrade; useSingleSetPoint = HeatPoint == null || CoolPoint == null; hasThermostat = true; hasSync = false;
 			// Limits are fixed by unit and shared by heat, cool and auto: 7 to 35 in steps of 0.5
 			// for Celsius, and 45 to 95 in steps of 1 for Fahrenheit.
-			int num = (isCentigrade ? 7 : 45);
-			int val = (isCentigrade ? 35 : 95);
-			double num2 = (isCentigrade ? 0.5 : 1.0);
+			int lowest = (isCentigrade ? 7 : 45);
+			int highest = (isCentigrade ? 35 : 95);
+			double increment = (isCentigrade ? 0.5 : 1.0);
 			heat = new SOLNOTECRange
 			{
-				min = num,
-				max = val,
-				step = num2
+				min = lowest,
+				max = highest,
+				step = increment
 			};
 			cool = new SOLNOTECRange
 			{
-				min = num,
-				max = val,
-				step = num2
+				min = lowest,
+				max = highest,
+				step = increment
 			};
 			auto = new SOLNOTECRange
 			{
-				min = num,
-				max = val,
-				step = num2
+				min = lowest,
+				max = highest,
+				step = increment
 			};
 			// buildModes must run before update, which reads modes and fanModes.
 			buildModes();
@@ -178,8 +178,7 @@ namespace SOLNOTEC.Devices
 		{
 			// Braces are doubled so string.Format emits literal braces; the result is JSON-like,
 			// with single-quoted strings and temperatures shown with at least one decimal.
-			return string.Format("{{\r\n   'id':'{0}',\r\n   'name':'{1}',\r\n   'status':{{\r\n      'hvacMode':'{2}',\r\n      'ambientTemp':{3:0.0#####},\r\n      'heatTemp':{4:0.0#####},\r\n      'coolTemp':{5:0.0#####},\r\n      'fanMode':'{6}',\r\n      'isAvailable':{7}\r\n   }}\r\n}}", new object[]
-			{
+			return string.Format("{{\r\n   'id':'{0}',\r\n   'name':'{1}',\r\n   'status':{{\r\n      'hvacMode':'{2}',\r\n      'ambientTemp':{3:0.0#####},\r\n      'heatTemp':{4:0.0#####},\r\n      'coolTemp':{5:0.0#####},\r\n      'fanMode':'{6}',\r\n      'isAvailable':{7}\r\n   }}\r\n}}",
 				ID,
 				Name,
 				currentMode,
@@ -187,8 +186,7 @@ namespace SOLNOTEC.Devices
 				heat.value,
 				cool.value,
 				currentFanMode,
-				isAvailable
-			});
+				isAvailable);
 		}
 
 		/// <summary>
@@ -196,7 +194,7 @@ namespace SOLNOTEC.Devices
 		/// </summary>
 		private static List<OpenHABItem> points(OpenHABEquipment e)
 		{
-			return e.Points.Where((OpenHABItem p) => p.isType("Number") || p.isType("String")).ToList<OpenHABItem>();
+			return e.Points.Where(p => p.isType("Number") || p.isType("String")).ToList();
 		}
 
 		/// <summary>
@@ -215,15 +213,14 @@ namespace SOLNOTEC.Devices
 		/// </summary>
 		private void buildModes()
 		{
-			Action<string> action = onConsole;
-			if (action != null) action("OpenHABThermostat buildModes() " + ID);
+			onConsole?.Invoke("OpenHABThermostat buildModes() " + ID);
 			modes = new Dictionary<string, string>();
 			if (ModePoint != null)
 			{
-				foreach (KeyValuePair<string, string> keyValuePair in ModePoint.Options)
+				foreach (KeyValuePair<string, string> option in ModePoint.Options)
 				{
-					string key = OpenHABThermostat.modeOf(keyValuePair.Key, keyValuePair.Value);
-					if (!modes.ContainsKey(key)) modes.Add(key, keyValuePair.Key);
+					string key = modeOf(option.Key, option.Value);
+					if (!modes.ContainsKey(key)) modes.Add(key, option.Key);
 				}
 			}
 			else if (HeatPoint != null && CoolPoint != null)
@@ -235,12 +232,12 @@ namespace SOLNOTEC.Devices
 			fanModes = new Dictionary<string, string>();
 			if (FanPoint != null)
 			{
-				foreach (KeyValuePair<string, string> keyValuePair2 in FanPoint.Options)
+				foreach (KeyValuePair<string, string> option in FanPoint.Options)
 				{
 					// Fan modes are keyed by the label of each option and mapped to the option key
 					// that will be sent.
-					string key2 = OpenHABDevice.label(keyValuePair2.Value);
-					if (!fanModes.ContainsKey(key2)) fanModes.Add(key2, keyValuePair2.Key);
+					string key = OpenHABDevice.label(option.Value);
+					if (!fanModes.ContainsKey(key)) fanModes.Add(key, option.Key);
 				}
 			}
 		}
@@ -252,32 +249,27 @@ namespace SOLNOTEC.Devices
 		/// </summary>
 		private static string modeOf(string key, string label)
 		{
-			foreach (string text in new string[]
+			foreach (string name in new string[]
 			{
 				key,
 				label
 			})
 			{
-				string text2 = (text ?? string.Empty).ToLowerInvariant().Replace(' ', '_').Replace('-', '_');
-				string result;
-				switch (text2)
+				string word = (name ?? string.Empty).ToLowerInvariant().Replace(' ', '_').Replace('-', '_');
+				switch (word)
 				{
 				case "off":
-					result = "off";
-					return result;
+					return "off";
 				case "heat":
 				case "heating":
-					result = "heat";
-					return result;
+					return "heat";
 				case "cool":
 				case "cooling":
-					result = "cool";
-					return result;
+					return "cool";
 				case "auto":
 				case "heat_cool":
 				case "heatcool":
-					result = "heat_cool";
-					return result;
+					return "heat_cool";
 				}
 			}
 			return OpenHABDevice.label(label);
@@ -291,7 +283,7 @@ namespace SOLNOTEC.Devices
 		private static string lookupKey(Dictionary<string, string> map, string state)
 		{
 			if (string.IsNullOrEmpty(state)) return string.Empty;
-			return map.FirstOrDefault((KeyValuePair<string, string> entry) => entry.Value == state).Key ?? OpenHABDevice.label(state);
+			return map.FirstOrDefault(entry => entry.Value == state).Key ?? OpenHABDevice.label(state);
 		}
 
 		/// <summary>
@@ -300,8 +292,7 @@ namespace SOLNOTEC.Devices
 		/// </summary>
 		public void update()
 		{
-			Action<string> action = onConsole;
-			if (action != null) action("SOLNOTECThermostat update() " + ID);
+			onConsole?.Invoke("SOLNOTECThermostat update() " + ID);
 			try
 			{
 				OpenHABDevice.available(this, Owner);
@@ -310,57 +301,47 @@ namespace SOLNOTEC.Devices
 					string state = ModePoint.State;
 					// A null mode state reads as off; without a ModePoint the single inferred mode
 					// is used.
-					currentMode = (state == null ? "off" : OpenHABThermostat.lookupKey(modes, state));
+					currentMode = (state == null ? "off" : lookupKey(modes, state));
 				}
 				else
-					currentMode = modes.Keys.First<string>();
+					currentMode = modes.Keys.First();
 				// Any mode name other than off counts as on.
 				isOn = (currentMode != "off");
-				currentFanMode = ((FanPoint == null) ? string.Empty : OpenHABThermostat.lookupKey(fanModes, FanPoint.State));
-				double? num = OpenHABDevice.temperature(Temperature, isCentigrade);
-				hasCurrentTemp = (num != null);
-				if (hasCurrentTemp) currentTemp = num.Value;
-				double? num2 = default(double?);
-				if (Humidity != null) num2 = Humidity.number();
-				hasHumidity = (num2 != null);
-				if (hasHumidity) humidity = num2.Value;
-				double? num3 = OpenHABDevice.temperature(HeatPoint, isCentigrade);
-				double? num4 = OpenHABDevice.temperature(CoolPoint, isCentigrade);
-				if (num3 != null) heat.value = num3.Value;
-				if (num4 != null) cool.value = num4.Value;
+				currentFanMode = ((FanPoint == null) ? string.Empty : lookupKey(fanModes, FanPoint.State));
+				double? temperature = OpenHABDevice.temperature(Temperature, isCentigrade);
+				hasCurrentTemp = (temperature != null);
+				if (hasCurrentTemp) currentTemp = temperature.Value;
+				double? relativeHumidity = Humidity?.number();
+				hasHumidity = (relativeHumidity != null);
+				if (hasHumidity) humidity = relativeHumidity.Value;
+				double? heatSetpoint = OpenHABDevice.temperature(HeatPoint, isCentigrade);
+				double? coolSetpoint = OpenHABDevice.temperature(CoolPoint, isCentigrade);
+				if (heatSetpoint != null) heat.value = heatSetpoint.Value;
+				if (coolSetpoint != null) cool.value = coolSetpoint.Value;
 				// With only one setpoint value, heat and cool both mirror it.
-				if (num3 != null && num4 == null) cool.value = num3.Value;
-				if (num4 != null && num3 == null) heat.value = num4.Value;
-				if (num3 != null && num4 != null)
+				if (heatSetpoint != null && coolSetpoint == null) cool.value = heatSetpoint.Value;
+				if (coolSetpoint != null && heatSetpoint == null) heat.value = coolSetpoint.Value;
+				if (heatSetpoint != null && coolSetpoint != null)
 				{
 					// Auto is the midpoint rounded to one decimal, e.g. heat 20 and cool 23 give
 					// 21.5. With one setpoint it equals that value, and with none it keeps its
 					// last value.
-					auto.value = Math.Round((num3.Value + num4.Value) / 2.0, 1);
+					auto.value = Math.Round((heatSetpoint.Value + coolSetpoint.Value) / 2.0, 1);
 				}
-				else if (num3 != null || num4 != null)
+				else if (heatSetpoint != null || coolSetpoint != null)
 				{
-					auto.value = (num3 ?? num4).Value;
+					auto.value = (heatSetpoint ?? coolSetpoint).Value;
 				}
 			}
 			catch (Exception ex)
 			{
-				Action<string, Exception> action2 = onException;
-				if (action2 != null) action2("SOLNOTECThermostat update() " + ID, ex);
+				onException?.Invoke("SOLNOTECThermostat update() " + ID, ex);
 			}
 		}
 
 		public override void sendModeCommand(string mode)
 		{
-			Action<string> action = onConsole;
-			if (action != null) action(string.Concat(new string[]
-			{
-				"SOLNOTECThermostat sendModeCommand() ",
-				ID,
-				" [ ",
-				mode,
-				" ]"
-			}));
+			onConsole?.Invoke("SOLNOTECThermostat sendModeCommand() " + ID + " [ " + mode + " ]");
 			if (ModePoint != null)
 			{
 				string value;
@@ -373,15 +354,7 @@ namespace SOLNOTEC.Devices
 
 		public override void sendFanCommand(string command)
 		{
-			Action<string> action = onConsole;
-			if (action != null) action(string.Concat(new string[]
-			{
-				"SOLNOTECThermostat sendFanCommand() ",
-				ID,
-				" [ ",
-				command,
-				" ]"
-			}));
+			onConsole?.Invoke("SOLNOTECThermostat sendFanCommand() " + ID + " [ " + command + " ]");
 			if (FanPoint != null)
 			{
 				string value;
@@ -393,8 +366,7 @@ namespace SOLNOTEC.Devices
 
 		public override void setHeatTemp(double temp)
 		{
-			Action<string> action = onConsole;
-			if (action != null) action(string.Format("SOLNOTECThermostat setHeatTemp() {0} {1}", ID, temp));
+			onConsole?.Invoke(string.Format("SOLNOTECThermostat setHeatTemp() {0} {1}", ID, temp));
 			heat.value = temp;
 			// The local value is set before the command is sent, and a missing heat item falls
 			// back to the cool item.
@@ -403,8 +375,7 @@ namespace SOLNOTEC.Devices
 
 		public override void setCoolTemp(double temp)
 		{
-			Action<string> action = onConsole;
-			if (action != null) action(string.Format("SOLNOTECThermostat setCoolTemp() {0} {1}", ID, temp));
+			onConsole?.Invoke(string.Format("SOLNOTECThermostat setCoolTemp() {0} {1}", ID, temp));
 			cool.value = temp;
 			// Falls back to the heat item when there is no cool item.
 			setSetpoint(CoolPoint ?? HeatPoint, temp);
@@ -412,8 +383,7 @@ namespace SOLNOTEC.Devices
 
 		public override void setAutoTemp(double temp)
 		{
-			Action<string> action = onConsole;
-			if (action != null) action(string.Format("SOLNOTECThermostat setAutoTemp() {0} {1}", ID, temp));
+			onConsole?.Invoke(string.Format("SOLNOTECThermostat setAutoTemp() {0} {1}", ID, temp));
 			auto.value = temp;
 			// With only one setpoint item, auto writes to that item directly.
 			if (HeatPoint == null || CoolPoint == null)
@@ -424,44 +394,32 @@ namespace SOLNOTEC.Devices
 			// Keeps the current spread around the new centre, but never less than two steps. With
 			// heat 20, cool 24, step 0.5 and temp 23, the half-spread is 2, so heat becomes 21 and
 			// cool 25. If cool is not above heat, the half-spread is 0.5, giving 22.5 and 23.5.
-			double val = Math.Max(cool.value - heat.value, auto.step * 2.0) / 2.0;
-			setHeatTemp(temp - val);
-			setCoolTemp(temp + val);
+			double halfSpread = Math.Max(cool.value - heat.value, auto.step * 2.0) / 2.0;
+			setHeatTemp(temp - halfSpread);
+			setCoolTemp(temp + halfSpread);
 		}
 
 		private void setSetpoint(OpenHABItem item, double temp)
 		{
-			Action<string> action = onConsole;
-			if (action != null) action(string.Format("SOLNOTECThermostat setSetpoint() {0} {1} {2}", ID, (item != null) ? item.Name : null, temp));
+			onConsole?.Invoke(string.Format("SOLNOTECThermostat setSetpoint() {0} {1} {2}", ID, item?.Name, temp));
 			if (item == null) return;
 			// Invariant culture keeps a dot as the decimal separator; items with a Temperature
 			// dimension get the unit appended, e.g. 21.5 becomes '21.5 °C'.
-			string text = temp.ToString("0.#####", CultureInfo.InvariantCulture);
-			Owner.command(this, item, (item.Dimension == "Temperature") ? (text + " " + (isCentigrade ? "°C" : "°F")) : text);
+			string value = temp.ToString("0.#####", CultureInfo.InvariantCulture);
+			Owner.command(this, item, (item.Dimension == "Temperature") ? (value + " " + (isCentigrade ? "°C" : "°F")) : value);
 		}
 
 		private bool isCoolPoint(OpenHABItem item)
 		{
 			// The first item other than HeatPoint that relates to Setpoint or Point, or is named
 			// cool, becomes the cool setpoint.
-			return item != HeatPoint && (item.relates(new string[]
-			{
-				"Setpoint",
-				"Point"
-			}) || item.named("cool"));
+			return item != HeatPoint && (item.relates("Setpoint", "Point") || item.named("cool"));
 		}
 
 		private bool isModePoint(OpenHABItem item)
 		{
 			// Needs options to build the mode table from, and must not be the fan item.
-			return item.isType(new string[]
-			{
-				"String",
-				"Number"
-			}) && item.Options.Count > 0 && item != FanPoint && (item.relates(new string[]
-			{
-				"Command"
-			}) || item.named("FanOperatingMode"));
+			return item.isType("String", "Number") && item.Options.Count > 0 && item != FanPoint && (item.relates("Command") || item.named("FanOperatingMode"));
 		}
 	}
 }
