@@ -64,18 +64,12 @@ namespace SOLNOTEC.License
 		/// </summary>
 		public void Dispose()
 		{
-			Action<string> action = onConsole;
-			if (action != null) action("SOLNOTECDebugSwitch Dispose()");
+			onConsole?.Invoke("SOLNOTECDebugSwitch Dispose()");
 			disposed = true;
-			SOLNOTECPolling cpllcpolling = alsoPolling;
-			if (cpllcpolling != null) cpllcpolling.Dispose();
-			SOLNOTECFileFlag cpllcfileFlag = propFlag;
-			if (cpllcfileFlag != null) cpllcfileFlag.Dispose();
-			SOLNOTECFileFlag cpllcfileFlag2 = avfFlag;
-			if (cpllcfileFlag2 != null) cpllcfileFlag2.Dispose();
-			SOLNOTECLogger logger = Logger;
-			if (logger == null) return;
-			logger.Stop();
+			alsoPolling?.Dispose();
+			propFlag?.Dispose();
+			avfFlag?.Dispose();
+			Logger?.Stop();
 		}
 
 		public void Start()
@@ -85,12 +79,11 @@ namespace SOLNOTEC.License
 			// An empty version from the embedded config falls back to the default text.
 			if (driverVersion == string.Empty)
 				setDriverVersion("vx.x.x.x");
-			Action<string> action = onConsole;
-			if (action != null) action("SOLNOTECDebugSwitch Start() " + name);
+			onConsole?.Invoke("SOLNOTECDebugSwitch Start() " + name);
 			if (atStart) CrestronConsole.PrintLine(module + " " + driverVersion + " debugging started.");
 			propFlag = new SOLNOTECFileFlag("props", name);
 			avfFlag = new SOLNOTECFileFlag("props", "DEBUG");
-			foreach (SOLNOTECFileFlag cpllcfileFlag in new SOLNOTECFileFlag[]
+			foreach (SOLNOTECFileFlag flag in new SOLNOTECFileFlag[]
 			{
 				propFlag,
 				avfFlag
@@ -98,27 +91,15 @@ namespace SOLNOTEC.License
 			{
 				// Both flags feed the same handlers, so either file appearing or disappearing
 				// triggers a full recompute.
-				cpllcfileFlag.onException = delegate(string message, Exception ex)
-				{
-					this.onFlagException(message, ex);
-				};
-				cpllcfileFlag.onChanged = delegate(bool isSet)
-				{
-					this.onFlagChanged(isSet);
-				};
-				cpllcfileFlag.Start();
+				flag.onException = onFlagException;
+				flag.onChanged = onFlagChanged;
+				flag.Start();
 			}
 			if (alsoOn == null) return;
 			alsoPolling = new SOLNOTECPolling();
 			alsoPolling.lowPriority = false;
-			alsoPolling.onException = delegate(string message, Exception ex)
-			{
-				this.onPollingException(message, ex);
-			};
-			alsoPolling.onTimedout = delegate
-			{
-				this.onAlsoOnTimedout();
-			};
+			alsoPolling.onException = onPollingException;
+			alsoPolling.onTimedout = onAlsoOnTimedout;
 			// The first check runs straight away instead of waiting for the first timeout.
 			alsoPolling.Start(30);
 			onAlsoOnTimedout();
@@ -131,19 +112,17 @@ namespace SOLNOTEC.License
 		private void onAlsoOnTimedout()
 		{
 			if (disposed) return;
-			bool flag = false;
+			bool on = false;
 			try
 			{
-				Func<bool> func = alsoOn;
-				flag = (func != null && func());
+				on = alsoOn?.Invoke() ?? false;
 			}
 			catch (Exception ex)
 			{
-				Action<string, Exception> action = onException;
-				if (action != null) action("SOLNOTECDebugSwitch onAlsoOnTimedout()", ex);
+				onException?.Invoke("SOLNOTECDebugSwitch onAlsoOnTimedout()", ex);
 			}
-			if (flag == alsoIsOn) return;
-			alsoIsOn = flag;
+			if (on == alsoIsOn) return;
+			alsoIsOn = on;
 			actOnChanges();
 		}
 
@@ -154,28 +133,24 @@ namespace SOLNOTEC.License
 
 		private void actOnChanges()
 		{
-			Action<string> action = onConsole;
-			if (action != null) action("SOLNOTECDebugSwitch actOnChanges()");
+			onConsole?.Invoke("SOLNOTECDebugSwitch actOnChanges()");
 			if (disposed) return;
-			bool flag = false;
-			object obj = debugLock;
-			lock (obj)
+			bool on;
+			lock (debugLock)
 			{
 				// Because atStart is part of the OR, a switch created with atStart true stays on
 				// whatever the other sources do.
-				flag = (atStart || alsoIsOn || (propFlag != null && propFlag.isSet) || (avfFlag != null && avfFlag.isSet));
+				on = (atStart || alsoIsOn || (propFlag != null && propFlag.isSet) || (avfFlag != null && avfFlag.isSet));
 				// Returning here skips both the console line and onChanged when the combined state
 				// is unchanged.
-				if (flag == isOn) return;
-				CrestronConsole.PrintLine(module + " " + driverVersion + " debugging " + (flag ? "started." : "stopped."));
-				setOn(flag);
+				if (on == isOn) return;
+				CrestronConsole.PrintLine(module + " " + driverVersion + " debugging " + (on ? "started." : "stopped."));
+				setOn(on);
 				// Turning off only updates isOn and prints; the logger is stopped only in Dispose.
-				if (flag) startLogger();
+				if (on) startLogger();
 			}
 			// onChanged runs outside the lock.
-			Action<bool> action2 = onChanged;
-			if (action2 == null) return;
-			action2(flag);
+			onChanged?.Invoke(on);
 		}
 
 		private void startLogger()
@@ -183,16 +158,12 @@ namespace SOLNOTEC.License
 			Logger.Start();
 			// An existing displayMessage is kept, so starting again does not replace it.
 			if (Logger.displayMessage == null)
-				Logger.displayMessage = delegate(string message)
-				{
-					this.printMessage(message);
-				};
+				Logger.displayMessage = printMessage;
 		}
 
 		private void onFlagException(string message, Exception ex)
 		{
-			Action<string, Exception> action = onException;
-			if (action != null) action(message, ex);
+			onException?.Invoke(message, ex);
 		}
 
 		private void onFlagChanged(bool isSet)
@@ -202,8 +173,7 @@ namespace SOLNOTEC.License
 
 		private void onPollingException(string message, Exception ex)
 		{
-			Action<string, Exception> action = onException;
-			if (action != null) action(message, ex);
+			onException?.Invoke(message, ex);
 		}
 
 		private void printMessage(string message)

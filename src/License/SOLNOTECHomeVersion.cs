@@ -18,11 +18,9 @@ namespace SOLNOTEC.License
 
 		public static string version()
 		{
-			Action<string> action = onConsole;
-			if (action != null) action("SOLNOTECHomeVersion version()");
-			object obj = versionLock;
+			onConsole?.Invoke("SOLNOTECHomeVersion version()");
 			string result;
-			lock (obj)
+			lock (versionLock)
 			{
 				read();
 				result = homeVersion;
@@ -32,11 +30,9 @@ namespace SOLNOTEC.License
 
 		public static bool atLeast(int major, int minor, bool unknown = false)
 		{
-			Action<string> action = onConsole;
-			if (action != null) action(string.Format("SOLNOTECHomeVersion atLeast({0:0}.{1:0})", major, minor));
-			object obj = versionLock;
+			onConsole?.Invoke(string.Format("SOLNOTECHomeVersion atLeast({0:0}.{1:0})", major, minor));
 			bool result;
-			lock (obj)
+			lock (versionLock)
 			{
 				read();
 				// While the version is unknown, the caller's unknown value is returned; otherwise
@@ -64,15 +60,13 @@ namespace SOLNOTEC.License
 			// The attempt is counted before the command runs, so failed and throwing reads both
 			// count.
 			lastAttempt = Environment.TickCount;
-			Action<string> action = onConsole;
-			if (action != null) action(string.Format("SOLNOTECHomeVersion read() [{0:0}]", attempts));
+			onConsole?.Invoke(string.Format("SOLNOTECHomeVersion read() [{0:0}]", attempts));
 			try
 			{
 				string text = string.Empty;
-				bool value = CrestronConsole.SendControlSystemCommand("ver -p", ref text);
+				bool sent = CrestronConsole.SendControlSystemCommand("ver -p", ref text);
 				Match match = findVersion(text);
-				Action<string> action2 = onConsole;
-				if (action2 != null) action2(string.Format("SOLNOTECHomeVersion read() {0} {1}", value, match.Success));
+				onConsole?.Invoke(string.Format("SOLNOTECHomeVersion read() {0} {1}", sent, match.Success));
 				if (!match.Success) return;
 				versionMajor = int.Parse(match.Groups[2].Value);
 				// An 'x' minor reads as 0.
@@ -81,15 +75,13 @@ namespace SOLNOTEC.License
 			}
 			catch (Exception ex)
 			{
-				Action<string, Exception> action3 = onException;
-				if (action3 != null) action3("SOLNOTECHomeVersion read() ", ex);
+				onException?.Invoke("SOLNOTECHomeVersion read() ", ex);
 			}
 		}
 
-		private static Match findVersion(string str)
+		private static Match findVersion(string reply)
 		{
-			Action<string> action = onConsole;
-			if (action != null) action("SOLNOTECHomeVersion findVersion()");
+			onConsole?.Invoke("SOLNOTECHomeVersion findVersion()");
 			// Tries each series name in order and stops at the first match; with no match, the
 			// last failed Match is returned. A null reply is matched as empty.
 			Match result = Match.Empty;
@@ -99,7 +91,7 @@ namespace SOLNOTEC.License
 				"3Series"
 			})
 			{
-				result = Regex.Match(str ?? string.Empty, Regex.Escape(pattern) + ".* version: v((\\d+)\\.(?:(\\d+)|x)\\.[^(\\s]*)");
+				result = Regex.Match(reply ?? string.Empty, Regex.Escape(pattern) + ".* version: v((\\d+)\\.(?:(\\d+)|x)\\.[^(\\s]*)");
 				if (result.Success) break;
 			}
 			return result;
