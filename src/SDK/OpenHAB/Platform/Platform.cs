@@ -141,7 +141,7 @@ namespace SOLNOTEC.SDK.OpenHAB.Platform
             gen().onException = onException;
             // Default port 8080 matches the fallback that connect uses when the configured port is
             // zero or negative.
-            gen().establishIP("OpenHAB IP", 8080);
+            gen().establishIP("OpenHAB IP", SOLNOTECOpenHAB.defaultPort);
 
             gen().addStep(pLogin);
             gen().addLM(dynDevice.URL);
@@ -218,22 +218,21 @@ namespace SOLNOTEC.SDK.OpenHAB.Platform
         /// <summary>
         ///     Load OHLD Connector if needed and get All Devices
         /// </summary>
-        /// <param name="b">Apply OHLD Pairing, not just testing</param>
-        private void connect(bool b)
+        /// <param name="isApply">Apply OHLD Pairing, not just testing</param>
+        private void connect(bool isApply)
         {
-            onConsole?.Invoke($"{pDeviceName}.{nameof(connect)}({b})");
+            onConsole?.Invoke($"{pDeviceName}.{nameof(connect)}({isApply})");
 
             // IP and token are trimmed and a missing value becomes empty; an empty IP later skips
             // the login check.
             string ip = (gen().getString("pLLLIP") ?? string.Empty).Trim();
             // The long from configuration is cast to int; a value of zero or below falls back to
             // 8080.
-            int port = (int)gen()
-            .getLong("pLLLPort");
+            int port = (int)gen().getLong("pLLLPort");
             string token = (gen().getString("pLLLToken") ?? string.Empty).Trim();
             if (port <= 0)
             {
-                port = 8080;
+                port = SOLNOTECOpenHAB.defaultPort;
             }
 
             // Identity of this connection; for example ip hub, port 0 and token abc give
@@ -306,18 +305,18 @@ namespace SOLNOTEC.SDK.OpenHAB.Platform
 
                     _signature = string.Empty;
                     // Item Add vs Update
-                    _isTest = !b;
+                    _isTest = !isApply;
                     // Generation is captured before Link; a handleFailure from another thread
                     // during Link changes it and voids this result.
-                    int id = _generation;
+                    int generation = _generation;
                     // Marks this thread so that callbacks raised synchronously inside Link are
                     // answered directly by handleFailure instead of forcing a reconnect.
                     _linkThread = Thread.CurrentThread.ManagedThreadId;
-                    bool result1 = false;
+                    bool linked = false;
                     try
                     {
-                        // b true applies pairing; false only tests.
-                        result1 = _connector.Link(ip, port, token, b);
+                        // isApply true applies pairing; false only tests.
+                        linked = _connector.Link(ip, port, token, isApply);
                     }
                     finally
                     {
@@ -336,7 +335,7 @@ namespace SOLNOTEC.SDK.OpenHAB.Platform
 
                     // Recorded only when Link succeeded and no failure arrived meanwhile;
                     // otherwise _signature stays empty and the next Apply links again.
-                    if (result1 && id == _generation)
+                    if (linked && generation == _generation)
                     {
                         _signature = current;
                     }
@@ -466,24 +465,24 @@ namespace SOLNOTEC.SDK.OpenHAB.Platform
                     return new CPLLCSDKPairedLight(this, light, isTesting);
                 case OpenHABLock @lock:
                     return new CPLLCSDKPairedLock(this, @lock, isTesting);
-                case OpenHABCover @cover when cover.Category == SOLNOTECCoverCat.garagedoor || cover.Category == SOLNOTECCoverCat.gate:
-                    return new CPLLCSDKPairedEntry(this, @cover, isTesting);
+                case OpenHABCover cover when cover.Category == SOLNOTECCoverCat.garagedoor || cover.Category == SOLNOTECCoverCat.gate:
+                    return new CPLLCSDKPairedEntry(this, cover, isTesting);
                 // Any other cover pairs as a native shade, passing hasPosition, when
                 // useNativeShades is set; otherwise it pairs as a generic cover.
-                case OpenHABCover @cover when useNativeShades:
-                    return new CPLLCSDKPairedShade(this, @cover, isTesting, true, cover.hasPosition);
-                case OpenHABCover @cover:
-                    return new CPLLCSDKPairedCover(this, @cover, isTesting);
-                case OpenHABFan @fan:
-                    return new CPLLCSDKPairedFan(this, @fan, isTesting);
-                case OpenHABThermostat @hvac:
-                    return new CPLLCSDKPairedHVAC(this, @hvac, isTesting);
+                case OpenHABCover cover when useNativeShades:
+                    return new CPLLCSDKPairedShade(this, cover, isTesting, true, cover.hasPosition);
+                case OpenHABCover cover:
+                    return new CPLLCSDKPairedCover(this, cover, isTesting);
+                case OpenHABFan fan:
+                    return new CPLLCSDKPairedFan(this, fan, isTesting);
+                case OpenHABThermostat hvac:
+                    return new CPLLCSDKPairedHVAC(this, hvac, isTesting);
                 case OpenHABMeasure measure:
                     return new CPLLCSDKPairedSensor(this, measure, isTesting, sensorKind(measure.Kind));
                 case OpenHABMedia media:
                     return new CPLLCSDKPairedMediaPlayer(this, media, isTesting);
-                case OpenHABScene @scene:
-                    return new CPLLCSDKPairedButton(this, @scene, isTesting);
+                case OpenHABScene scene:
+                    return new CPLLCSDKPairedButton(this, scene, isTesting);
                 case OpenHABSensor sensor:
                     // Binary sensors take their on and off text from the item; the remaining
                     // options are left null.
