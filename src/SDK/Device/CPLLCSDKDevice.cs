@@ -44,7 +44,7 @@ namespace SOLNOTEC.SDK.Device
         /// <summary>
         ///     The owner's settings
         /// </summary>
-        protected CPLLCSDKSettings ffm()
+        protected CPLLCSDKSettings getSettings()
         {
             return _owner.Settings;
         }
@@ -52,7 +52,7 @@ namespace SOLNOTEC.SDK.Device
         /// <summary>
         ///     The owner's live values
         /// </summary>
-        protected CPLLCSDKLiveValues ffl()
+        protected CPLLCSDKLiveValues getLiveValues()
         {
             return _owner.liveValues;
         }
@@ -62,7 +62,7 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         protected bool canAct
         {
-            get { return ffm().hasActions && _click; }
+            get { return getSettings().hasActions && _click; }
         }
 
         public virtual void Link()
@@ -76,7 +76,7 @@ namespace SOLNOTEC.SDK.Device
         public void establishAttributes(Func<DataDrivenConfigurationController.ApplyConfigurationAction, string, IDictionary<string, DriverEntityValue?>, ConfigurationItemErrors> callback)
         {
             onConsole?.Invoke($"{GetType().Name} establishAttributes {_device.ID}");
-            CPLLCSDKSettings settings = ffm();
+            CPLLCSDKSettings settings = getSettings();
             CPLLCIO io = new CPLLCIO(new DriverControllerCreationArgs(), null);
             io.addStep(_device.ID);
             if (settings.promptScreen)
@@ -101,7 +101,7 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         public virtual void establishProperties()
         {
-            ffl().setLive("name", _device.Name);
+            getLiveValues().setLive("name", _device.Name);
         }
 
         /// <summary>
@@ -109,7 +109,7 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         public void RetrieveAttributes()
         {
-            _click = ffm().promptClick && ffm().hasClick ? _owner.IO.getBool("click") : ffm().defClick;
+            _click = getSettings().promptClick && getSettings().hasClick ? _owner.IO.getBool("click") : getSettings().defClick;
             onConsole?.Invoke($"{GetType().Name} RetrieveAttributes {_device.ID} click:{_click}");
         }
 
@@ -139,12 +139,12 @@ namespace SOLNOTEC.SDK.Device
 
         public void updateUIInitialize()
         {
-            ffl().setLive("ui", ffm().ui);
+            getLiveValues().setLive("ui", getSettings().ui);
         }
 
         public void updateUI()
         {
-            ffl().setLive("online", _device.isAvailable);
+            getLiveValues().setLive("online", _device.isAvailable);
         }
 
         public virtual void Dispose()

@@ -21,7 +21,7 @@ namespace SOLNOTEC.SDK.Device
 
         public override void establishEvents()
         {
-            if (ffm().hasEvents)
+            if (getSettings().hasEvents)
             {
                 owner().addEvent(_source);
             }
@@ -29,7 +29,7 @@ namespace SOLNOTEC.SDK.Device
 
         public override void update()
         {
-            ffl().setLive(_source, _appliance.isOn);
+            getLiveValues().setLive(_source, _appliance.isOn);
         }
 
         /// <summary>

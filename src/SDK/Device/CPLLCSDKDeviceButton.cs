@@ -28,7 +28,7 @@ namespace SOLNOTEC.SDK.Device
 
         public override void establishEvents()
         {
-            if (ffm().hasEvents)
+            if (getSettings().hasEvents)
             {
                 owner().addEvent(cPressed);
             }

@@ -22,14 +22,14 @@ namespace SOLNOTEC.SDK.Device
         /// <summary>
         ///     The device
         /// </summary>
-        protected SOLNOTECListButtonsDevice blt()
+        protected SOLNOTECListButtonsDevice getListDevice()
         {
             return _device;
         }
 
         protected virtual CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            return new CPLLCSDKExtensionUIButtonList(ffl(), ffm().coverType, 100, item, number);
+            return new CPLLCSDKExtensionUIButtonList(getLiveValues(), getSettings().coverType, 100, item, number);
         }
     }
 }

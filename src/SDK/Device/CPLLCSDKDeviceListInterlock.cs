@@ -18,8 +18,8 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         protected override CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            onConsole?.Invoke(string.Format(@"{0} ClassType: Interlock, item: {1}, button-count: {2}", blt().Name, item, number));
-            return new CPLLCSDKExtensionUIListInterlock(ffl(), ffm().coverType, 100, item, number);
+            onConsole?.Invoke(string.Format(@"{0} ClassType: Interlock, item: {1}, button-count: {2}", getListDevice().Name, item, number));
+            return new CPLLCSDKExtensionUIListInterlock(getLiveValues(), getSettings().coverType, 100, item, number);
         }
         public string Current
         {
@@ -35,7 +35,7 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         public void setMode(string mode)
         {
-            onConsole?.Invoke("Interlock Set Mode " + blt().Name + " Mode:" + mode);
+            onConsole?.Invoke("Interlock Set Mode " + getListDevice().Name + " Mode:" + mode);
             (_list as CPLLCSDKExtensionUIListInterlock)?.setMode(mode);
         }
     }

@@ -29,7 +29,7 @@ namespace SOLNOTEC.SDK.Device
 
         public override void establishEvents()
         {
-            if (ffm().hasEvents)
+            if (getSettings().hasEvents)
             {
                 owner().addEvent(cOn);
                 owner().addEvent(cOff);
@@ -41,20 +41,20 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         public override void update()
         {
-            ffl().setLive(cOn, _relay.isOn);
-            string text = _relay.isOn ? ffm().textClose : ffm().textOpen;
-            string icon = _relay.isOn ? ffm().iconClose : ffm().iconOpen;
+            getLiveValues().setLive(cOn, _relay.isOn);
+            string text = _relay.isOn ? getSettings().textClose : getSettings().textOpen;
+            string icon = _relay.isOn ? getSettings().iconClose : getSettings().iconOpen;
             if (!string.IsNullOrEmpty(text))
             {
-                ffl().setLive("text", text);
+                getLiveValues().setLive("text", text);
             }
             if (!string.IsNullOrEmpty(icon))
             {
-                ffl().setLive("icon", icon);
+                getLiveValues().setLive("icon", icon);
             }
             if (_relay.hasBatteryLevel)
             {
-                ffl().setLive("battery", _relay.batteryLevel);
+                getLiveValues().setLive("battery", _relay.batteryLevel);
             }
         }
 
