@@ -127,9 +127,9 @@ namespace SOLNOTEC.Devices
         public static bool isFan(OpenHABEquipment e) =>
             e.point(new string[] { "Switch", "Dimmer", "Percent", "Number" }) != null && (e.point("Switch") != null || fanSpeed(e) != null);
 
-        static OpenHABItem fanSpeed(OpenHABEquipment b) =>
-           b.Points.FirstOrDefault(x => x.isMarked("fan-speed")) ??
-           b.Points.FirstOrDefault(x => x.isType("Dimmer", "Number") && x.Dimension == string.Empty);
+        static OpenHABItem fanSpeed(OpenHABEquipment e) =>
+           e.Points.FirstOrDefault(x => x.isMarked("fan-speed")) ??
+           e.Points.FirstOrDefault(x => x.isType("Dimmer", "Number") && x.Dimension == string.Empty);
 
 
         /// <inheritdoc/>

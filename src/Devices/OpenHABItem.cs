@@ -162,15 +162,15 @@ namespace SOLNOTEC.Devices {
         /// Entries whose key field is missing or empty are skipped, and an entry without a label
         /// uses its key as the label.
         /// </summary>
-        static void options(JArray a, string v, List<KeyValuePair<string, string>> o) {
+        static void options(JArray a, string keyField, List<KeyValuePair<string, string>> o) {
             if (a == null)
                 return;
             foreach (var t in a) {
-                var tText = text(t[v]);
-                if (tText == string.Empty)
+                var key = text(t[keyField]);
+                if (key == string.Empty)
                     continue;
-                var labelText = text(t["label"]);
-                o.Add(new KeyValuePair<string, string>(tText, labelText == string.Empty ? tText : labelText));
+                var label = text(t["label"]);
+                o.Add(new KeyValuePair<string, string>(key, label == string.Empty ? key : label));
             }
         }
         /// <summary>

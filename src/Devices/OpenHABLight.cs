@@ -14,7 +14,7 @@ namespace SOLNOTEC.Devices {
     public class OpenHABLight : SOLNOTECLightDevice, IOpenHABDevice {
         public const int defaultWarm = 2000, defaultCool = 6500;
         /// <summary>
-        /// CT is assigned before Dimmer on purpose, because kind excludes the CT point and would
+        /// CT is assigned before Dimmer on purpose, because isBrightness excludes the CT point and would
         /// otherwise let a dimmer-typed temperature point also serve as brightness. The default
         /// 2000 to 6500 range is replaced only when the item supplies both limits and the minimum
         /// is at least 1000. update runs before isInitialized is set.
@@ -24,7 +24,7 @@ namespace SOLNOTEC.Devices {
             OpenHABDevice.establish(this, owner, e);
             CT = e.Points.FirstOrDefault(x => x.isType("Number", "Dimmer") && x.relates("ColorTemperature"));
             Color = e.point("Color");
-            Dimmer = e.Points.FirstOrDefault(kind);
+            Dimmer = e.Points.FirstOrDefault(isBrightness);
             Switch = e.Points.FirstOrDefault(x => x.isType("Switch")) ?? e.point("Switch");
             IScale.deviceMin = 0; IScale.deviceMax = 100;
             isDimmable = Color != null || Dimmer != null;
@@ -203,16 +203,16 @@ namespace SOLNOTEC.Devices {
             RGBtoHSV(this);
             setHSV(true);
         }
-        void setHSV(bool b) {
-            onConsole?.Invoke(string.Format("Setting OpenHABLight HSV: {0} H={1} S={2} I={3} v={4}", ID, H, S, I, b));
+        void setHSV(bool withIntensity) {
+            onConsole?.Invoke(string.Format("Setting OpenHABLight HSV: {0} H={1} S={2} I={3} v={4}", ID, H, S, I, withIntensity));
             if (!isColor)
                 return;
-            var v = b && I > 0 ? I : lastOnIntensity;
+            var v = withIntensity && I > 0 ? I : lastOnIntensity;
             var h = OpenHABDevice.number(Math.Round(H * 360, 1));
             var s = OpenHABDevice.number(Math.Round(S * 100, 1));
             Owner.command(this, Color, string.Format("{0},{1},{2}", h, s, Math.Min(100L, Math.Max(1L, IScale.toDevice(v)))));
         }
-        bool kind(OpenHABItem x) {
+        bool isBrightness(OpenHABItem x) {
             return x.isType("Dimmer") && !ReferenceEquals(x, CT);
         }
 

@@ -637,7 +637,7 @@ namespace SOLNOTEC.Devices
     { // map device structure
       // Names of parents that own at least one point; a plain item under such a parent is already
       // covered by that parent's entry.
-      HashSet<string> setPoint = new HashSet<string>(items.Where(later => later.isPoint).Select(item => item.PointOf));
+      HashSet<string> setPoint = new HashSet<string>(items.Where(item => item.isPoint).Select(item => item.PointOf));
       List<OpenHABEquipment> result = new List<OpenHABEquipment>();
       foreach (OpenHABItem item in items)
       { // map fixed list
@@ -645,7 +645,7 @@ namespace SOLNOTEC.Devices
         { // group already known
           // A non-group equipment item is its own only point, while a group gathers every item
           // whose PointOf names it.
-          IEnumerable<OpenHABItem> points = !item.isGroup ? new OpenHABItem[] { item } : items.Where(later => later.PointOf == item.Name);
+          IEnumerable<OpenHABItem> points = !item.isGroup ? new OpenHABItem[] { item } : items.Where(point => point.PointOf == item.Name);
           result.Add(new OpenHABEquipment(item, points));
         }
         else if(!item.isGroup && !item.Semantic.StartsWith(@"Point"))
@@ -984,7 +984,7 @@ namespace SOLNOTEC.Devices
     private void StateOfDevices()
     { // reorder item list to states
       onConsole?.Invoke($"StateOfDevices()");
-      Dictionary<string, List<IOpenHABDevice>> mapMap = new Dictionary<string, List<IOpenHABDevice>>();
+      Dictionary<string, List<IOpenHABDevice>> mapPoints = new Dictionary<string, List<IOpenHABDevice>>();
       List<IOpenHABDevice> list;
       foreach (IOpenHABDevice device in deviceList())
       {
@@ -994,8 +994,8 @@ namespace SOLNOTEC.Devices
         // a root that is also a point from being listed twice.
         foreach (OpenHABItem point in device.Equipment.Points.Concat(new[] { device.Equipment.Root }).Distinct())
         { // collect equipment per point ID
-          if (!mapMap.TryGetValue(point.Name, out list))
-            mapMap[point.Name] = list = new List<IOpenHABDevice>();
+          if (!mapPoints.TryGetValue(point.Name, out list))
+            mapPoints[point.Name] = list = new List<IOpenHABDevice>();
           if (!list.Contains(device))
             list.Add(device);
         }
@@ -1003,7 +1003,7 @@ namespace SOLNOTEC.Devices
       lock (mapSSE)
       {  // synchronized assignment
         mapSSE.Clear();
-        foreach (KeyValuePair<string,List<IOpenHABDevice>> pair in mapMap)
+        foreach (KeyValuePair<string,List<IOpenHABDevice>> pair in mapPoints)
           mapSSE[pair.Key] = pair.Value; // move
       }
     }
@@ -1180,8 +1180,8 @@ namespace SOLNOTEC.Devices
           onExecute(http); // resynchronize
           return;
         }
-        JObject job = JObject.Parse(json);
-        string[] words = (job[@"topic"]?.ToString() ?? string.Empty).Split('/');
+        JObject message = JObject.Parse(json);
+        string[] words = (message[@"topic"]?.ToString() ?? string.Empty).Split('/');
         if (words.Length != 4 || words[0] != @"openhab")
           return;
         if (words[1] != @"items" || words[3] != @"state")
@@ -1191,7 +1191,7 @@ namespace SOLNOTEC.Devices
         }
         // The payload is itself a JSON string inside the event, so it is parsed a second time to
         // reach "value".
-        JObject data = JObject.Parse(job[@"payload"]?.ToString() ?? @"{}");
+        JObject data = JObject.Parse(message[@"payload"]?.ToString() ?? @"{}");
         string value = data[@"value"]?.ToString();
 
         string entry = words[2];

@@ -105,8 +105,8 @@ namespace SOLNOTEC.SDK.Platform
             // Lowercases the name and drops underscores before matching, so "Robot_Cleaner"
             // becomes "robotcleaner" and maps to destination robot with an empty source; null is
             // treated as empty.
-            var custom = (name ?? string.Empty).ToLowerInvariant().Replace("_", string.Empty);
-            switch (custom)
+            var key = (name ?? string.Empty).ToLowerInvariant().Replace("_", string.Empty);
+            switch (key)
             {
                 case "switch":
                     source = "powerSwitch";
